@@ -13,6 +13,8 @@ namespace Eclipse.AdvancedSkins {
 		public float AirTransitionSeconds;
 		public Func<SkinnedMeshRenderer,ISkinEffectDriver> CreateEffects;
 		public Func<SkinnedMeshRenderer,MotionBank,ISkinMotionTiming> CreateMotionTiming;
+		public Func<MotionBank,ISkinPoseConstraint> CreatePoseConstraint;
+		public Func<SkinnedMeshRenderer,Func<string,Transform>,ISkinAttachmentDriver> CreateAttachments;
 		public string FallbackClip="idle";
 		public readonly Dictionary<string,string[]> NativeLayerPreference=new Dictionary<string,string[]>();
 	}

@@ -46,7 +46,7 @@ namespace Eclipse.AdvancedSkins {
 					if(weights[i]<=0)
 						continue;
 					float total=Math.Min(1f,weights[i]);
-					destination[i]=layer.Blend==MotionBlend.Additive
+					destination[i]=layer.Blend==LayerBlend.Additive
 						?Pose.Add(destination[i],scratch[i],bank.Bones[i].Rest,total)
 						:Pose.Blend(destination[i],scratch[i],total);
 				}
