@@ -189,15 +189,20 @@ namespace UnityEngine {
     public sealed class Coroutine {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal MonoBehaviour owner;
-        /// <summary>Runs to the next plain yield; a yielded IEnumerator runs nested, at once.</summary>
+        /// <summary>
+        /// Runs to the next plain yield; a yielded IEnumerator runs nested, at once. An exception
+        /// is logged and ends the coroutine.
+        /// </summary>
         internal bool Step() {
-            while (stack.Count > 0) {
-                var top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                var nested = top.Current as IEnumerator;
-                if (nested != null) { stack.Push(nested); continue; }
-                return true;
-            }
+            try {
+                while (stack.Count > 0) {
+                    var top = stack.Peek();
+                    if (!top.MoveNext()) { stack.Pop(); continue; }
+                    var nested = top.Current as IEnumerator;
+                    if (nested != null) { stack.Push(nested); continue; }
+                    return true;
+                }
+            } catch (Exception e) { Debug.LogError(e.ToString()); }
             return false;
         }
     }

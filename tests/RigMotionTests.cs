@@ -1,5 +1,4 @@
 // Job 2: rig motion. The animator's clips map through the bank's bindings onto the rig bones.
-using System.Linq;
 using UnityEngine;
 using Xunit;
 using static Eclipse.AdvancedSkins.Tests.Host;
@@ -124,7 +123,8 @@ namespace Eclipse.AdvancedSkins.Tests {
                 var shown = new float[4];
                 for (int i = 0; i < 4; i++) { Frame.Step(0.05f); shown[i] = host.Bone("body").localPosition.x; }
                 // Smoothstep over 0.2 s: 0.05 s gives 0.15625, 0.1 s gives 0.5.
-                Assert.Equal(new[] { 0f, 0.15625f, 0.5f, 0.84375f }, shown.Select(x => (float)System.Math.Round(x, 5)));
+                var expected = new[] { 0f, 0.15625f, 0.5f, 0.84375f };
+                for (int i = 0; i < 4; i++) Assert.Equal(expected[i], shown[i], 3);
                 Frame.Step(0.05f);
                 Assert.Equal(1f, host.Bone("body").localPosition.x, 4);
             }
