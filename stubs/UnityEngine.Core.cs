@@ -244,8 +244,10 @@ namespace UnityEngine {
     }
 
     public static class Time {
-        public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
+        /// <summary>Seconds since start, summed in double so long runs keep their steps exact.</summary>
+        internal static double elapsed;
+        public static float time { get { return (float)elapsed; } }
+        public static float unscaledTime { get { return (float)elapsed; } }
         public static float deltaTime { get; internal set; }
     }
 
@@ -256,7 +258,7 @@ namespace UnityEngine {
             return a == null ? 0 : a.order;
         }
         public static void Step(float seconds = 1f / 60f) {
-            Time.deltaTime = seconds; Time.time += seconds; Time.unscaledTime += seconds;
+            Time.deltaTime = seconds; Time.elapsed += seconds;
             foreach (var b in MonoBehaviour.live.ToArray()) if (b.isActiveAndEnabled) b.Send("Update");
             foreach (var c in MonoBehaviour.coroutines.ToArray())
                 if (!c.owner.isActiveAndEnabled || !c.Step()) MonoBehaviour.coroutines.Remove(c);

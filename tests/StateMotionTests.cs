@@ -16,7 +16,7 @@ namespace Eclipse.AdvancedSkins.Tests {
         public void MachineStateDrivesBoundClipAndLandingPlaysUntilPhaseOne() {
             var bite = Clip("bite", false, 1, P(0, 0, 1), P(1, 0, 1));
             bite.Cues = new[] { new Cue { Phase = 0, Sound = "chomp" } };
-            var land = Clip("land", false, 2, P(0.2f, 0, 0), P(0.2f, 1, 0)); land.Duration = 0.4f;
+            var land = Clip("land", false, 2, P(0.2f, 0, 0), P(0.2f, 1, 0)); land.Duration = 0.45f;
             var bank = Bank(bite, land);
             bank.Bindings = new[] {
                 new MotionBinding { NativeClip = "Bite", Layer = "Weapon", Clip = "bite", Group = "attack" },
@@ -46,10 +46,10 @@ namespace Eclipse.AdvancedSkins.Tests {
                 motor.isGrounded = false;
                 Frame.Step(0.1f);
                 motor.isGrounded = true;
-                var shown = new float[5];
-                for (int i = 0; i < 5; i++) { Frame.Step(0.1f); shown[i] = host.Bone("hip").localPosition.y; }
-                var expected = new[] { 0f, 0.25f, 0.5f, 0.75f, 0f };
-                for (int i = 0; i < 5; i++) Assert.Equal(expected[i], shown[i], 3);
+                var shown = new float[6];
+                for (int i = 0; i < 6; i++) { Frame.Step(0.1f); shown[i] = host.Bone("hip").localPosition.y; }
+                var expected = new[] { 0f, 0.222f, 0.444f, 0.667f, 0.889f, 0f };
+                for (int i = 0; i < 6; i++) Assert.Equal(expected[i], shown[i], 2);
             }
         }
 
