@@ -68,7 +68,7 @@ static class Program {
         var animator = model.AddComponent<Animator>();
         var layer = new AnimatorLayer("Body"); animator.layers.Add(layer);
         model.AddComponent<ChildLocator>();
-        model.AddComponent<CharacterModel>();
+        model.AddComponent<CharacterModel>().modelRenderer = renderer;
         var skins = model.AddComponent<ModelSkinController>();
         var customSkin = new SkinDef { name = "ExampleSkin", mesh = mesh, materials = new[] { new Material("custom") } };
         skins.skins = new[] { new SkinDef { name = "native", mesh = nativeMesh, materials = renderer.sharedMaterials }, customSkin };

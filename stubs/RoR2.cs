@@ -28,7 +28,7 @@ namespace RoR2 {
         private static IEnumerator NativeApply(SkinDef self, GameObject modelObject, List<AssetReferenceT<Material>> loadedMaterials, List<AssetReferenceT<Mesh>> loadedMeshes, AsyncReferenceHandleUnloadType unloadType) {
             // One frame for the assets to load, then the renderer takes them.
             yield return null;
-            var renderer = modelObject.transform.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            var renderer = modelObject.GetComponent<CharacterModel>().modelRenderer;
             renderer.sharedMesh = self.mesh;
             renderer.sharedMaterials = self.materials;
         }
@@ -63,6 +63,8 @@ namespace RoR2 {
         private readonly Dictionary<ItemIndex, List<GameObject>> items = new Dictionary<ItemIndex, List<GameObject>>();
         private readonly Dictionary<EquipmentIndex, List<GameObject>> equipment = new Dictionary<EquipmentIndex, List<GameObject>>();
         public CharacterBody body;
+        /// <summary>The model's own renderer, which a skin's native apply dresses.</summary>
+        public SkinnedMeshRenderer modelRenderer;
         public List<GameObject> GetItemDisplayObjects(ItemIndex itemIndex) { List<GameObject> list; return items.TryGetValue(itemIndex, out list) ? list : new List<GameObject>(); }
         public List<GameObject> GetEquipmentDisplayObjects(EquipmentIndex equipmentIndex) { List<GameObject> list; return equipment.TryGetValue(equipmentIndex, out list) ? list : new List<GameObject>(); }
         public void InstantiateDisplayRuleGroup(DisplayRuleGroup displayRuleGroup, ItemIndex itemIndex, EquipmentIndex equipmentIndex, KeyItemIndex keyItemIndex) {

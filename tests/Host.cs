@@ -83,6 +83,7 @@ namespace Eclipse.AdvancedSkins.Tests {
             Animator.layers.Add(new AnimatorLayer("Body"));
             Model.AddComponent<ChildLocator>().transformPairs = NativeBones.Select(b => new ChildLocator.NameTransformPair { name = b.name, transform = b }).ToArray();
             CharacterModel = Model.AddComponent<CharacterModel>();
+            CharacterModel.modelRenderer = Renderer;
             Skins = Model.AddComponent<ModelSkinController>();
             var native = new SkinDef { name = "native", mesh = NativeMesh, materials = NativeMaterials };
             Skins.skins = new[] { native }.Concat(skins).ToArray();
