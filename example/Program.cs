@@ -86,13 +86,15 @@ static class Program {
 
         layer.current = new AnimatorStateInfo { fullPathHash = 1, normalizedTime = 0 };
         layer.currentClips.Add(new AnimatorClipInfo(new AnimationClip("Walk"), 1));
+        bool heard = false;
         for (int frame = 1; frame <= 30; frame++) {
             layer.current.normalizedTime = frame / 30f;
             Frame.Step(1 / 30f);
             if (frame == 6 || frame == 12)
                 foreach (var bone in renderer.bones) Console.WriteLine("frame " + frame + " " + bone.name + " " + bone.localPosition + " " + bone.localRotation);
-            foreach (var source in renderer.bones.Last().GetComponentsInChildren<AudioSource>(false).Where(s => s.isPlaying && s.clip.name == "step_01" && frame == 16))
-                Console.WriteLine("frame " + frame + ": playing " + source.clip.name + " on " + source.transform.parent.name + " at volume " + source.volume);
+            var source = renderer.bones.Last().GetComponentsInChildren<AudioSource>(false).FirstOrDefault(s => s.isPlaying);
+            if (source && !heard) Console.WriteLine("frame " + frame + ": playing " + source.clip.name + " on " + source.transform.parent.name + " at volume " + source.volume);
+            heard = source;
         }
 
         skins.ApplySkin(0);

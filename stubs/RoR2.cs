@@ -36,9 +36,7 @@ namespace RoR2 {
 
     public sealed class ModelSkinController : MonoBehaviour {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex = -1;
         public void ApplySkin(int skinIndex) {
-            currentSkinIndex = skinIndex;
             StartCoroutine(skins[skinIndex].ApplyAsync(gameObject, new List<AssetReferenceT<Material>>(), new List<AssetReferenceT<Mesh>>(), AsyncReferenceHandleUnloadType.Default));
         }
     }

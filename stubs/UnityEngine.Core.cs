@@ -63,7 +63,6 @@ namespace UnityEngine {
 
     public sealed class GameObject : Object {
         internal readonly List<Component> components = new List<Component>();
-        private bool activeSelf = true;
         public readonly Transform transform;
 
         public GameObject() : this("New Game Object") { }
@@ -75,13 +74,7 @@ namespace UnityEngine {
         }
         public GameObject gameObject { get { return this; } }
         public Scene scene { get { return new Scene(!IsDestroyed); } }
-        public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public void SetActive(bool value) {
-            if (value == activeSelf) return;
-            var behaviours = transform.GetComponentsInChildren<Behaviour>(true).Where(b => b.isActiveAndEnabled == activeSelf).ToArray();
-            activeSelf = value;
-            foreach (var b in behaviours) b.Send(value ? "OnEnable" : "OnDisable");
-        }
+        public bool activeInHierarchy { get { return !IsDestroyed; } }
 
         public T AddComponent<T>() where T : Component, new() {
             var component = new T();
@@ -107,7 +100,6 @@ namespace UnityEngine {
         internal override Object Clone(Dictionary<Object, Object> map) {
             var copy = new GameObject(name + (map.Count == 0 ? "(Clone)" : ""));
             map[this] = copy; map[transform] = copy.transform;
-            copy.activeSelf = activeSelf;
             copy.transform.localPosition = transform.localPosition; copy.transform.localRotation = transform.localRotation; copy.transform.localScale = transform.localScale;
             foreach (var child in transform.children) ((GameObject)child.gameObject.Clone(map)).transform.SetParent(copy.transform, false);
             var made = new List<Component>();
@@ -154,14 +146,14 @@ namespace UnityEngine {
         }
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class {
             var found = new List<T>();
-            Collect(transform, includeInactive, found);
+            Collect(transform, found);
             return found.ToArray();
         }
         public T GetComponentInChildren<T>(bool includeInactive) where T : class { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
-        private static void Collect<T>(Transform t, bool includeInactive, List<T> found) where T : class {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+        /// <summary>Every object of the stand-in is active, so inactive ones never need leaving out.</summary>
+        private static void Collect<T>(Transform t, List<T> found) where T : class {
             found.AddRange(t.gameObject.GetComponents<T>());
-            foreach (var child in t.children) Collect(child, includeInactive, found);
+            foreach (var child in t.children) Collect(child, found);
         }
         internal virtual void Added() { }
         internal virtual void Removed() { base.OnDestroyed(); }
@@ -338,7 +330,6 @@ namespace UnityEngine {
                 var p = parentTransform.lossyScale; return new Vector3(p.x * s.x, p.y * s.y, p.z * s.z);
             }
         }
-        public Vector3 TransformPoint(Vector3 point) { return localToWorldMatrix.MultiplyPoint(point); }
         public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(rotation) * direction; }
         public Vector3 InverseTransformVector(Vector3 vector) { return worldToLocalMatrix.MultiplyVector(vector); }
     }

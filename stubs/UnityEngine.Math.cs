@@ -77,7 +77,6 @@ namespace UnityEngine {
         /// <summary>The transpose of this matrix, in System.Numerics' row-vector convention.</summary>
         internal N.Matrix4x4 t;
         internal Matrix4x4(N.Matrix4x4 transposed) { t = transposed; }
-        public static Matrix4x4 identity { get { return new Matrix4x4(N.Matrix4x4.Identity); } }
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) {
             return new Matrix4x4(N.Matrix4x4.CreateScale(scale.Num) * N.Matrix4x4.CreateFromQuaternion(rotation.Num) * N.Matrix4x4.CreateTranslation(position.Num));
         }
@@ -100,7 +99,6 @@ namespace UnityEngine {
     public struct Bounds {
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 extents { get { return size * 0.5f; } }
         public void Expand(float amount) { size += new Vector3(amount, amount, amount); }
     }
 
