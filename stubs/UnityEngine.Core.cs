@@ -13,8 +13,8 @@ using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
-    public enum HideFlags { None = 0, HideInHierarchy = 1 }
-    public enum LogType { Error = 0, Warning = 2, Log = 3 }
+    public enum HideFlags { None, HideInHierarchy }
+    public enum LogType { Error, Warning, Log }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -72,9 +72,7 @@ namespace UnityEngine {
             transform.gameObject = this;
             components.Add(transform);
         }
-        public GameObject gameObject { get { return this; } }
         public Scene scene { get { return new Scene(!IsDestroyed); } }
-        public bool activeInHierarchy { get { return !IsDestroyed; } }
 
         public T AddComponent<T>() where T : Component, new() {
             var component = new T();
@@ -98,19 +96,22 @@ namespace UnityEngine {
 
         /// <summary>Copies the hierarchy and its components; references inside it point at the copies.</summary>
         internal override Object Clone(Dictionary<Object, Object> map) {
-            var copy = new GameObject(name + (map.Count == 0 ? "(Clone)" : ""));
+            var copy = Copy(map);
+            copy.name = name + "(Clone)";
+            var made = map.Values.OfType<Component>().Where(c => !(c is Transform)).ToArray();
+            foreach (var c in made) Remap(c, map);
+            foreach (var c in made) c.Added();
+            return copy;
+        }
+        private GameObject Copy(Dictionary<Object, Object> map) {
+            var copy = new GameObject(name);
             map[this] = copy; map[transform] = copy.transform;
             copy.transform.localPosition = transform.localPosition; copy.transform.localRotation = transform.localRotation; copy.transform.localScale = transform.localScale;
-            foreach (var child in transform.children) ((GameObject)child.gameObject.Clone(map)).transform.SetParent(copy.transform, false);
-            var made = new List<Component>();
             foreach (var c in components) {
                 if (c is Transform) continue;
-                var cc = (Component)c.Clone(map); cc.gameObject = copy; copy.components.Add(cc); made.Add(cc);
+                var cc = (Component)c.Clone(map); cc.gameObject = copy; copy.components.Add(cc);
             }
-            if (copy.name == name + "(Clone)") {
-                foreach (var pair in map.ToArray()) if (pair.Value is Component) Remap(pair.Value, map);
-                foreach (var cc in made) cc.Added();
-            }
+            foreach (var child in transform.children) child.gameObject.Copy(map).transform.SetParent(copy.transform, false);
             return copy;
         }
         private static object Map(object value, Dictionary<Object, Object> map) {
@@ -122,14 +123,14 @@ namespace UnityEngine {
                 for (int i = 0; i < array.Length; i++) array.SetValue(Map(array.GetValue(i), map), i);
                 return array;
             }
+            // A struct of the game's (not a Unity value type) may hold references, as a limb pair does.
             if (value != null && value.GetType().IsValueType && !value.GetType().IsPrimitive && value.GetType().Namespace != "UnityEngine") Remap(value, map);
             return value;
         }
         private static void Remap(object target, Dictionary<Object, Object> map) {
-            if (target is Transform) return;
             for (var type = target.GetType(); type != null && type != typeof(Component); type = type.BaseType)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!field.IsInitOnly && field.Name != "gameObject") field.SetValue(target, Map(field.GetValue(target), map));
+                    if (!field.IsInitOnly) field.SetValue(target, Map(field.GetValue(target), map));
         }
     }
 
@@ -150,7 +151,7 @@ namespace UnityEngine {
             return found.ToArray();
         }
         public T GetComponentInChildren<T>(bool includeInactive) where T : class { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
-        /// <summary>Every object of the stand-in is active, so inactive ones never need leaving out.</summary>
+        /// <summary>Every object of the stand-in is active, so none is ever left out as inactive.</summary>
         private static void Collect<T>(Transform t, List<T> found) where T : class {
             found.AddRange(t.gameObject.GetComponents<T>());
             foreach (var child in t.children) Collect(child, found);
@@ -174,7 +175,7 @@ namespace UnityEngine {
                 if (was != isActiveAndEnabled) Send(value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled { get { return isEnabled && !IsDestroyed && owner != null && owner.activeInHierarchy; } }
+        public bool isActiveAndEnabled { get { return isEnabled && !IsDestroyed && owner != null; } }
         internal virtual void Send(string message) { }
     }
 
@@ -225,7 +226,7 @@ namespace UnityEngine {
             Send("OnDestroy");
             base.Removed();
             live.Remove(this);
-            coroutines.RemoveAll(c => c.owner == this);
+            coroutines.RemoveAll(c => ReferenceEquals(c.owner, this));
         }
         public Coroutine StartCoroutine(IEnumerator routine) {
             var c = new Coroutine { owner = this };
