@@ -53,7 +53,7 @@ public sealed class CrocoStateMotionSource : IDisposable {
             string name = state.GetType().Name;
             foreach (var binding in bank.Bindings.Where(b => b.Layer == machine.customName && b.NativeClip == name)) {
                 var clip = bank.Find(binding.Clip);
-                Add(candidates, replaceNativeClips, binding, -1 - i, state.fixedAge / clip.Duration, machine.customName + ":" + serial);
+                Add(candidates, replaceNativeClips, binding, clip, -1 - i, state.fixedAge / clip.Duration, machine.customName + ":" + serial);
             }
         }
         var motor = actor.characterMotor;
@@ -62,11 +62,10 @@ public sealed class CrocoStateMotionSource : IDisposable {
         var health = actor.healthComponent;
         if (!landing.Observe(motor.isGrounded, health && !health.alive, Time.time, bank.Find(bound.Clip).Duration)) return;
         foreach (var binding in bank.Bindings.Where(b => b.NativeClip == Land))
-            Add(candidates, replaceNativeClips, binding, -1 - machines.Length, landing.Phase, Land + ":" + landing.Serial);
+            Add(candidates, replaceNativeClips, binding, bank.Find(binding.Clip), -1 - machines.Length, landing.Phase, Land + ":" + landing.Serial);
     }
 
-    private void Add(List<NativeMotionCandidate> candidates, HashSet<string> replaceNativeClips, MotionBinding binding, int sourceLayer, double time, string entry) {
-        var clip = bank.Find(binding.Clip);
+    private static void Add(List<NativeMotionCandidate> candidates, HashSet<string> replaceNativeClips, MotionBinding binding, MotionClip clip, int sourceLayer, double time, string entry) {
         replaceNativeClips.Add(clip.Id);
         candidates.Add(new NativeMotionCandidate {
             SourceLayer = sourceLayer,
