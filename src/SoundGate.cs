@@ -8,7 +8,7 @@ namespace Eclipse.AdvancedSkins {
 		public bool Admit(string id,double now,double cooldown) {
 			if(!Limits.Finite(now)||!Limits.Finite(cooldown)||cooldown<0)
 				throw new ArgumentException("Sound timing");
-			if(last.TryGetValue(id,out double previous)&&now-previous<cooldown)
+			if(last.TryGetValue(id,out double previous)&&now>=previous&&now-previous<cooldown)
 				return false;
 			last[id]=now;
 			return true;
