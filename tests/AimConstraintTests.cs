@@ -17,11 +17,7 @@ namespace Eclipse.AdvancedSkins.Tests {
                 new MotionBinding { NativeClip = "Die", Clip = "die", Group = "death", Priority = 2 } };
             var definition = Definition(bank);
             definition.CreatePoseConstraint = motion => constraint = new GroundedAimConstraint(motion, "idle", new[] { "aim" }, 1, new[] { new[] { 2, 3, 4 } }, new V3[0], 0f);
-            var host = new Host();
-            var skin = host.Register(definition);
-            host.BuildModel(true, skin);
-            host.SpawnBody();
-            host.Apply(1);
+            var host = Host.Start(definition);
             host.Animator.layers.Add(new AnimatorLayer("Aim"));
             return host;
         }

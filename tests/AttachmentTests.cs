@@ -44,11 +44,7 @@ namespace Eclipse.AdvancedSkins.Tests {
             ItemCatalog.itemNames = new[] { "Glasses", "Thorns", "Hat" };
             var definition = Definition(Bank());
             definition.CreateAttachments = (renderer, anchor) => new NativeSkinItemAttachments(renderer, anchor, new SkinItemAttachmentProfile(rules, definition.Motion));
-            var host = new Host();
-            var skin = host.Register(definition);
-            host.BuildModel(true, skin);
-            host.Apply(1);
-            return host;
+            return Host.Start(definition, false);
         }
         static void Create(Host host, int item, params ItemDisplayRule[] displays) {
             host.CharacterModel.InstantiateDisplayRuleGroup(new DisplayRuleGroup { rules = displays }, (ItemIndex)item, EquipmentIndex.None, KeyItemIndex.None);

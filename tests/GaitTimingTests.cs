@@ -24,12 +24,8 @@ namespace Eclipse.AdvancedSkins.Tests {
             var definition = Definition(WalkBank());
             definition.CreateMotionTiming = (renderer, bank) => new CrocoModelGaitTiming(renderer, bank, calibration);
             definition.CreateAudio = anchor => new SkinAudioRouter(RecordingBackend.Profile("step"), backend, anchor);
-            var host = new Host();
-            var skin = host.Register(definition);
-            host.BuildModel(true, skin);
+            var host = Host.Start(definition);
             host.Renderer.transform.localRotation = Quaternion.Euler(new Vector3(-90, 0, 0));
-            host.SpawnBody();
-            host.Apply(1);
             host.Play(0, "Walk", 0);
             return host;
         }

@@ -64,6 +64,14 @@ namespace Eclipse.AdvancedSkins.Tests {
             owned.Add(AdvancedSkinApplications.Register(skin, definition.Mesh));
             return skin;
         }
+        /// <summary>A fresh host with the mod's skin registered, on a built model, the body spawned if asked, and applied.</summary>
+        public static Host Start(AdvancedSkinDefinition definition, bool body = true) {
+            var host = new Host();
+            host.BuildModel(true, host.Register(definition));
+            if (body) host.SpawnBody();
+            host.Apply(1);
+            return host;
+        }
         public T Own<T>(T disposable) where T : IDisposable { owned.Add(disposable); return disposable; }
 
         /// <summary>The game's model: renderer with native bones, animator, locator, skin controller.</summary>

@@ -9,13 +9,7 @@ namespace Eclipse.AdvancedSkins.Tests {
             return new MotionBinding { NativeClip = native, Clip = clip, Layer = layer, Group = group };
         }
         static Host Start(MotionBank bank, AdvancedSkinDefinition definition = null) {
-            var host = new Host();
-            definition = definition ?? Definition(bank);
-            var skin = host.Register(definition);
-            host.BuildModel(true, skin);
-            host.SpawnBody();
-            host.Apply(1);
-            return host;
+            return Host.Start(definition ?? Definition(bank));
         }
 
         [Fact]

@@ -8,10 +8,7 @@ using static Eclipse.AdvancedSkins.Tests.Host;
 namespace Eclipse.AdvancedSkins.Tests {
     public class SkinAudioTests {
         static Host Start(AdvancedSkinDefinition definition) {
-            var host = new Host();
-            var skin = host.Register(definition);
-            host.BuildModel(true, skin);
-            host.Apply(1);
+            var host = Host.Start(definition, false);
             Frame.Step();
             return host;
         }
