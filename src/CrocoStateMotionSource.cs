@@ -56,9 +56,10 @@ public sealed class CrocoStateMotionSource : IDisposable {
                 Add(candidates, replaceNativeClips, binding, clip, -1 - i, state.fixedAge / clip.Duration, machine.customName + ":" + serial);
             }
         }
+        if (landing == null) return;
         var motor = actor.characterMotor;
         var bound = bank.Bindings.FirstOrDefault(b => b.NativeClip == Land);
-        if (landing == null || !motor || bound == null) return;
+        if (!motor || bound == null) return;
         var health = actor.healthComponent;
         if (!landing.Observe(motor.isGrounded, health && !health.alive, Time.time, bank.Find(bound.Clip).Duration)) return;
         foreach (var binding in bank.Bindings.Where(b => b.NativeClip == Land))
