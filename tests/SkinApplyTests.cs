@@ -51,12 +51,9 @@ namespace Eclipse.AdvancedSkins.Tests {
 
         [Fact]
         public void RigFailureLogsAndRestoresNativeMeshAndMaterials() {
-            using (var host = new Host()) {
-                var definition = Host.Definition(Host.Bank());
-                definition.CreatePoseConstraint = bank => { throw new InvalidOperationException("constraint"); };
-                var skin = host.Register(definition);
-                host.BuildModel(true, skin);
-                host.Apply(1);
+            var definition = Host.Definition(Host.Bank());
+            definition.CreatePoseConstraint = bank => { throw new InvalidOperationException("constraint"); };
+            using (var host = Host.Start(definition, false)) {
                 Frame.Step();
                 Assert.Single(host.Logs, l => l.StartsWith("ECLIPSE_CUSTOM_RIG_FAILED"));
                 Assert.Same(host.NativeMesh, host.Renderer.sharedMesh);

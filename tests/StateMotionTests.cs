@@ -26,12 +26,9 @@ namespace Eclipse.AdvancedSkins.Tests {
             var definition = Definition(bank);
             definition.CreateMotionSource = (animator, motion) => new CrocoModelMotionSource(animator, motion, true);
             definition.CreateAudio = anchor => new SkinAudioRouter(RecordingBackend.Profile("chomp"), backend, anchor);
-            using (var host = new Host()) {
-                var skin = host.Register(definition);
-                host.BuildModel(true, skin);
-                var machine = host.SpawnBody().gameObject.AddComponent<EntityStateMachine>();
+            using (var host = Host.Start(definition)) {
+                var machine = host.BodyObject.AddComponent<EntityStateMachine>();
                 machine.customName = "Weapon";
-                host.Apply(1);
                 // The animator's own copy, on top at 0.9, is dropped for the state's clip at age 0.3.
                 host.Play(0, "BiteAnim", 0.9f);
                 machine.state = new Bite { fixedAge = 0.3f };
