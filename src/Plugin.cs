@@ -59,8 +59,7 @@ public sealed class AdvancedSkinApplicationBridge : IDisposable {
     /// duplicate skin or a disposed bridge is rejected with the same exception.
     /// </summary>
     public void Register(SkinDef skin, Mesh mesh) {
-        AdvancedSkinDefinition definition;
-        if (disposed || skin == null || !AdvancedSkinRegistry.TryGet(mesh, out definition) || !ownedSkins.Add(skin)) {
+        if (disposed || skin == null || !AdvancedSkinRegistry.TryGet(mesh, out _) || !ownedSkins.Add(skin)) {
             throw new ArgumentException("Register a unique skin with a registered custom mesh");
         }
     }
@@ -191,12 +190,11 @@ public sealed class AdvancedSkinModel : MonoBehaviour {
     public void CaptureNativeTemplate(SkinnedMeshRenderer renderer, Animator animator,
         Mesh fallback = null, Material[] fallbackMaterials = null) {
         if (captured) throw new InvalidOperationException("Native template already captured");
-        AdvancedSkinDefinition advancedMesh;
         // Rejects a renderer that already shows a registered advanced mesh, since that would
         // capture the substitute instead of the native mesh.
         if (renderer == null || animator == null ||
             (renderer.sharedMesh == null && fallback == null) ||
-            AdvancedSkinRegistry.TryGet(renderer.sharedMesh, out advancedMesh))
+            AdvancedSkinRegistry.TryGet(renderer.sharedMesh, out _))
             throw new ArgumentException("Capture the native template before advanced skin application");
         target = renderer; source = animator;
         // When given, the fallback mesh and fallback materials override what the renderer

@@ -129,9 +129,8 @@ namespace Eclipse.AdvancedSkins {
                 "Cannot configure active rig");
             if (!renderer || !fallback || !source)
                 throw new ArgumentException("Missing native rig context");
-            AdvancedSkinDefinition encountered;
             if (AdvancedSkinRegistry.TryGet(
-                    renderer.sharedMesh, out encountered))
+                    renderer.sharedMesh, out _))
                 throw new ArgumentException(
                     "Configure the native renderer before applying an advanced skin");
             var nativeBones = renderer.bones;
@@ -202,13 +201,13 @@ namespace Eclipse.AdvancedSkins {
             active = definition;
             container = new GameObject("EclipseVisualRig_" + definition.Motion.SkinId);
             container.transform.SetParent(target.transform, false);
-            var mb = definition.Motion;
-            bones = new Transform[mb.Bones.Length];
+            var bank = definition.Motion;
+            bones = new Transform[bank.Bones.Length];
             pose = new Pose[bones.Length];
-            mixer = new PoseMixer(mb, definition.FallbackClip);
-            poseConstraint = definition.CreatePoseConstraint == null ? null : definition.CreatePoseConstraint(mb);
+            mixer = new PoseMixer(bank, definition.FallbackClip);
+            poseConstraint = definition.CreatePoseConstraint == null ? null : definition.CreatePoseConstraint(bank);
             for (int i = 0; i < bones.Length; i++) {
-                var b = mb.Bones[i]; var t = new GameObject(b.Name).transform;
+                var b = bank.Bones[i]; var t = new GameObject(b.Name).transform;
                 bones[i] = t; t.SetParent(b.Parent < 0 ? container.transform : bones[b.Parent], false);
                 pose[i] = b.Rest;
             }
@@ -216,7 +215,7 @@ namespace Eclipse.AdvancedSkins {
             // renderer is bound to them; bone 0 becomes the root.
             mixer.Evaluate(new MotionLayer[0], pose); ApplyPose();
             target.bones = bones; target.rootBone = bones[0];
-            target.localBounds = new Bounds(V(mb.BoundsCenter), V(mb.BoundsSize));
+            target.localBounds = new Bounds(V(bank.BoundsCenter), V(bank.BoundsSize));
             target.updateWhenOffscreen = true;
             // Caches from a previous skin are dropped here, so clocks, warnings and pending cues
             // start fresh.
@@ -450,22 +449,22 @@ namespace Eclipse.AdvancedSkins {
                     ? Mathf.Clamp01(animator.GetAnimatorTransitionInfo(layer).normalizedTime)
                     : 0f;
                 var state = animator.GetCurrentAnimatorStateInfo(layer);
-                var outgoing = transitioning
+                var nextState = transitioning
                     ? animator.GetNextAnimatorStateInfo(layer) : default(AnimatorStateInfo);
-                LayerMotionClock clocks;
-                if (!stateClocks.TryGetValue(layer, out clocks))
-                    stateClocks[layer] = clocks = new LayerMotionClock();
-                clocks.Observe(state.fullPathHash, state.normalizedTime,
-                    transitioning, outgoing.fullPathHash,
-                    outgoing.normalizedTime, Time.time);
+                LayerMotionClock clock;
+                if (!stateClocks.TryGetValue(layer, out clock))
+                    stateClocks[layer] = clock = new LayerMotionClock();
+                clock.Observe(state.fullPathHash, state.normalizedTime,
+                    transitioning, nextState.fullPathHash,
+                    nextState.normalizedTime, Time.time);
                 current.Clear();
                 animator.GetCurrentAnimatorClipInfo(layer, current);
-                Collect(current, layer, state, clocks.Current,
+                Collect(current, layer, state, clock.Current,
                     1f - progress, candidates);
                 if (transitioning) {
                     next.Clear(); animator.GetNextAnimatorClipInfo(layer, next);
-                    Collect(next, layer, outgoing,
-                        clocks.Next, progress, candidates);
+                    Collect(next, layer, nextState,
+                        clock.Next, progress, candidates);
                 }
             }
             var motionSources = new List<NativeMotionCandidate>();
@@ -475,14 +474,14 @@ namespace Eclipse.AdvancedSkins {
             var selected = ObservedMotionComposition.Choose(
                 candidates, motionSources.ToArray(), owned);
             var layers = NativeMotionComposition.ComposeSources(selected);
-            var jumpSource = CrocoModelActor.Resolve(target);
-            var jumpMotor = jumpSource ? jumpSource.characterMotor
+            var timingBody = CrocoModelActor.Resolve(target);
+            var timingMotor = timingBody ? timingBody.characterMotor
                 : null;
             var previousTiming = motionTiming;
             // The timing object is tied to the resolved motor and to whether that motor has
             // effective authority; the factory is passed only when the definition supplies one.
-            timingOwner.Update(jumpMotor,
-                jumpMotor && jumpMotor.hasEffectiveAuthority,
+            timingOwner.Update(timingMotor,
+                timingMotor && timingMotor.hasEffectiveAuthority,
                 active.CreateMotionTiming == null ? null : (Func<ISkinMotionTiming>)delegate {
                     return active.CreateMotionTiming(
                         target, active.Motion);
@@ -632,21 +631,20 @@ namespace Eclipse.AdvancedSkins {
             // native state put back.
             if (active == null && container == null) {
                 // Clean instances/early stale calls need no audio teardown.
-                AdvancedSkinDefinition encounteredDefinition;
                 if (fallbackMesh && target && AdvancedSkinRegistry.TryGet(
-                        target.sharedMesh, out encounteredDefinition))
+                        target.sharedMesh, out _))
                     ApplyNativeRenderer(true);
                 return;
             }
             StopAudio();
             StopEffects();
             StopAttachments();
-            var observable = motionSource;
+            var previous = motionSource;
             motionSource = null;
             motionSourcesInitialized = false;
-            if (observable != null) {
+            if (previous != null) {
                 // Delegate cleanup stays contained before native/model retires.
-                try { observable.Dispose(); }
+                try { previous.Dispose(); }
                 catch (Exception exception) {
                     Debug.LogError("ECLIPSE_CUSTOM_MOTION_CLEANUP_FAILED " + exception);
                 }
