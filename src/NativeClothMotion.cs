@@ -207,12 +207,12 @@ namespace Eclipse.AdvancedSkins
                 return;
             }
             age += dt;
-            // worldDelta / dt is the world velocity, stored for the next frame; jerk is its change
-            // per second in renderer-local axes.
-            var acceleration = worldDelta / dt;
-            var jerk = target.transform.InverseTransformDirection((acceleration - velocity) / dt);
-            var localVelocity = target.transform.InverseTransformDirection(acceleration);
-            velocity = acceleration;
+            // worldDelta / dt is the world velocity, stored for the next frame; acceleration is its
+            // change per second in renderer-local axes.
+            var worldVelocity = worldDelta / dt;
+            var acceleration = target.transform.InverseTransformDirection((worldVelocity - velocity) / dt);
+            var localVelocity = target.transform.InverseTransformDirection(worldVelocity);
+            velocity = worldVelocity;
             for (int r = 0; r < regions.Count; r++)
             {
                 var region = regions[r];
@@ -221,10 +221,10 @@ namespace Eclipse.AdvancedSkins
                 float flutterX = Mathf.Sin(age * region.definition.frequency + r * 1.7f) * region.definition.flutter;
                 // Sideways acceleration and velocity push the bend the opposite way, and forward
                 // ones push it forward; each motion sum is clamped to ±0.65.
-                float wantedX = Mathf.Clamp(-jerk.x * .012f - localVelocity.x * .025f, -.65f, .65f) + flutterX;
+                float wantedX = Mathf.Clamp(-acceleration.x * .012f - localVelocity.x * .025f, -.65f, .65f) + flutterX;
                 // Turning adds up to 0.12 forward: 24 degrees turned in one update reaches the
                 // cap.
-                float wantedZ = Mathf.Clamp(jerk.z * .012f + localVelocity.z * .025f, -.65f, .65f) +
+                float wantedZ = Mathf.Clamp(acceleration.z * .012f + localVelocity.z * .025f, -.65f, .65f) +
                     Mathf.Sin(age * region.definition.frequency * .81f + r) * region.definition.flutter +
                     Mathf.Clamp(turnDegrees * .005f, 0, .12f);
                 if (region.drive && region.definition.gravity > 0)
@@ -232,8 +232,8 @@ namespace Eclipse.AdvancedSkins
                     // Maps mesh bind space through the driving bone's current pose into renderer
                     // space; its inverse brings world down into the rest frame the shapes were
                     // built in.
-                    var gravity = target.transform.worldToLocalMatrix * region.drive.localToWorldMatrix * region.inverseBind;
-                    var direction = gravity.inverse.MultiplyVector(target.transform.InverseTransformDirection(Vector3.down)).normalized;
+                    var bindToRenderer = target.transform.worldToLocalMatrix * region.drive.localToWorldMatrix * region.inverseBind;
+                    var direction = bindToRenderer.inverse.MultiplyVector(target.transform.InverseTransformDirection(Vector3.down)).normalized;
                     FabricSpring.Gravity(direction.x, direction.y, direction.z, region.definition.bendDegrees,
                         region.definition.gravity, out float gravityX, out float gravityZ);
                     wantedX += gravityX; wantedZ += gravityZ;
