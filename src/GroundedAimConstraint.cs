@@ -198,15 +198,15 @@ namespace Eclipse.AdvancedSkins
                 float fraction = AppliedAimFraction;
                 // The failing bound is the previous share, twice as large; when share 0 was
                 // needed, it is 1/2048, the last halving that failed.
-                float unsafe_ = fraction == 0 ? 0.5f / 1024 : fraction * 2;
+                float failing = fraction == 0 ? 0.5f / 1024 : fraction * 2;
                 // Ten bisection steps shrink the gap 1024 times; between 0.25 and 0.5 the kept
                 // share ends within 0.25/1024 of the limit.
                 for (int t = 0; t < 10; t++)
                 {
-                    float candidate = (fraction + unsafe_) * 0.5f;
+                    float candidate = (fraction + failing) * 0.5f;
                     pose[body] = Pose.Blend(baseline[body], animatedBody, candidate);
                     Floor(pose);
-                    if (Reachable(pose, baselineTargets)) fraction = candidate; else unsafe_ = candidate;
+                    if (Reachable(pose, baselineTargets)) fraction = candidate; else failing = candidate;
                 }
                 AppliedAimFraction = fraction;
                 // The last candidate may have failed, so the kept share is applied and floored
