@@ -68,16 +68,16 @@ namespace Eclipse.AdvancedSkins {
 					}
 					bool playsNow=audible.Contains(candidate)&&sample.Weight>0;
 					if(playsNow) {
-						foreach(string id2 in stream.Pending)
-							emit(id2);
+						foreach(string sound in stream.Pending)
+							emit(sound);
 						stream.Pending.Clear();
 					} else if(sample.Weight>0)
 						stream.Pending.Clear();
-					stream.Cursor.Advance(sample.Clip,sample.Token,sample.Time,id2=>{
+					stream.Cursor.Advance(sample.Clip,sample.Token,sample.Time,sound=>{
 						if(playsNow)
-							emit(id2);
+							emit(sound);
 						else if(sample.Weight==0&&!stream.Expired&&stream.Pending.Count<128)
-							stream.Pending.Add(id2);
+							stream.Pending.Add(sound);
 					},sample.KnownEntry);
 					if(sample.Weight>0) {
 						stream.Zero=false;
