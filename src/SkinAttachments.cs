@@ -63,7 +63,7 @@ public sealed class NativeSkinItemAttachments:ISkinAttachmentDriver,IDisposable
   /// Set while Dispose runs so Update does not bind or unbind during cleanup.
   /// </summary>
   private bool disposing;
-  private sealed class Group{public bool Equipment;public string Name;public ItemIndex Item=(ItemIndex)(-1);public EquipmentIndex EquipmentIndex=(EquipmentIndex)(-1);public SkinItemAttachmentRule[] Rules;}
+  private sealed class Group{public bool Equipment;public string Name;public ItemIndex Item=ItemIndex.None;public EquipmentIndex EquipmentIndex=EquipmentIndex.None;public SkinItemAttachmentRule[] Rules;}
   private sealed class Bound{
     public Transform Display,OriginalParent,Carrier,Compensation;
     public NativeRazorwireBinding Limb;
@@ -82,7 +82,7 @@ public sealed class NativeSkinItemAttachments:ISkinAttachmentDriver,IDisposable
     // Rules sharing an equipment flag and catalog name form one group and are matched against the
     // same display list.
     anchor=findAnchor;groups=profile.Rules.GroupBy(r=>new{r.equipment,r.catalogName}).Select(g=>new Group{Equipment=g.Key.equipment,Name=g.Key.catalogName,Rules=g.ToArray()}).ToArray();
-    // Names the catalog cannot resolve return index -1, and Update then skips that group.
+    // Names the catalog cannot resolve return None, and Update then skips that group.
     foreach(Group g in groups){if(g.Equipment)g.EquipmentIndex=EquipmentCatalog.FindEquipmentIndex(g.Name);else g.Item=ItemCatalog.FindItemIndex(g.Name);}
   }
   private void Report(string id,string reason){if(reported.Add(id+":"+reason))Debug.LogWarning("ECLIPSE_ATTACHMENT_NATIVE_FALLBACK "+id+" "+reason);}
@@ -175,8 +175,8 @@ public sealed class NativeSkinItemAttachments:ISkinAttachmentDriver,IDisposable
     foreach(KeyValuePair<Transform,Bound> kv in bindings.ToArray())if(!kv.Key||(kv.Value.Limb!=null?!kv.Value.Limb.Alive:(!kv.Value.Compensation||kv.Key.parent!=kv.Value.Compensation))){Restore(kv.Value);bindings.Remove(kv.Key);}
     foreach(Group g in groups){
       List<UnityEngine.GameObject> objects;
-      if(g.Equipment){if(g.EquipmentIndex==(EquipmentIndex)(-1))continue;objects=model.GetEquipmentDisplayObjects(g.EquipmentIndex);}
-      else{if(g.Item==(ItemIndex)(-1))continue;objects=model.GetItemDisplayObjects(g.Item);}
+      if(g.Equipment){if(g.EquipmentIndex==EquipmentIndex.None)continue;objects=model.GetEquipmentDisplayObjects(g.EquipmentIndex);}
+      else{if(g.Item==ItemIndex.None)continue;objects=model.GetItemDisplayObjects(g.Item);}
       if(objects==null||objects.Count==0)continue;
       // Each unbound display owned by the model is paired with every rule in its group whose
       // recorded source transform it matches.
@@ -222,9 +222,9 @@ public sealed class SkinAttachmentCleanupPump:MonoBehaviour
     pending.Add(value);
     pending.Tick(Time.unscaledTime,ex=>Debug.LogError("ECLIPSE_ATTACHMENT_CLEANUP_RETAINED "+ex));
     if(pending.Count>0&&!instance&&!quitting){
-      GameObject each=new GameObject("EclipseAttachmentCleanup");
-      each.hideFlags=HideFlags.HideInHierarchy;UnityEngine.Object.DontDestroyOnLoad(each);
-      instance=each.AddComponent<SkinAttachmentCleanupPump>();
+      GameObject host=new GameObject("EclipseAttachmentCleanup");
+      host.hideFlags=HideFlags.HideInHierarchy;UnityEngine.Object.DontDestroyOnLoad(host);
+      instance=host.AddComponent<SkinAttachmentCleanupPump>();
     }
   }
   private void Update(){
@@ -261,7 +261,7 @@ public static class SkinMesh
       bw[i]=new BoneWeight{boneIndex0=ids[0],boneIndex1=ids[1],boneIndex2=ids[2],boneIndex3=ids[3],weight0=w[0],weight1=w[1],weight2=w[2],weight3=w[3]};
       // The tangent is derived rather than read. For a normal of (0,1,0), the right axis is used,
       // giving a tangent of (0,0,1).
-      Vector3 tngt=Vector3.Cross(Mathf.Abs(nor[i].y)>.99f?Vector3.right:Vector3.up,nor[i]).normalized;tan[i]=new Vector4(tngt.x,tngt.y,tngt.z,1);
+      Vector3 tangent=Vector3.Cross(Mathf.Abs(nor[i].y)>.99f?Vector3.right:Vector3.up,nor[i]).normalized;tan[i]=new Vector4(tangent.x,tangent.y,tangent.z,1);
     }
     int[] tri=new int[indices];for(int i=0;i<indices;i++){tri[i]=r.ReadInt32();if(tri[i]<0||tri[i]>=vertices)throw new System.IO.InvalidDataException("Triangle index");}
     Matrix4x4[] world=new Matrix4x4[boneCount],bind=new Matrix4x4[boneCount];
