@@ -28,7 +28,7 @@ namespace Eclipse.AdvancedSkins {
 			foreach(MotionLayer layer in layers.OrderBy(l=>l.Priority)) {
 				Array.Clear(weights,0,weights.Length);
 				foreach(WeightedMotion motion in layer.Samples) {
-					if(!Limits.Finite(motion.Weight)||motion.Weight<0|motion.Weight>1)
+					if(!Limits.Finite(motion.Weight)||motion.Weight<0||motion.Weight>1)
 						throw new InvalidDataException("Blend weight");
 					if(motion.Weight==0)
 						continue;
