@@ -3,9 +3,6 @@
  * game child or a bone.
  */
 using System;
-using System.Runtime.Serialization.Formatters.Binary;
-using RoR2;
-using RoR2.Items;
 using UnityEngine;
 
 namespace Eclipse.AdvancedSkins {

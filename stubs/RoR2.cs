@@ -1,5 +1,5 @@
 /*
- * Stand-in for the game's API (RoR2, RoR2.ContentManagement, RoR2.Items): skins and their apply,
+ * Stand-in for the game's API (RoR2, RoR2.ContentManagement): skins and their apply,
  * character models with item displays, bodies, motors, health, entity state machines, child
  * locators and the display helpers. Each holds plain state the host sets. SkinDef.ApplyAsync runs
  * the hooks of On.RoR2.SkinDef.ApplyAsync around a plain native apply, and
@@ -134,9 +134,4 @@ namespace RoR2 {
 
 namespace RoR2.ContentManagement {
     public enum AsyncReferenceHandleUnloadType { Default }
-}
-
-namespace RoR2.Items {
-    /// <summary>Nothing of this namespace is called; it exists for the callers' using directive.</summary>
-    public static class ItemsNamespace { }
 }
