@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace Eclipse.AdvancedSkins {
     internal sealed class TrackedDisposal : IDisposable { private IDisposable value; internal TrackedDisposal(IDisposable value) { this.value=value; } public void Dispose() { if(value==null) return; value.Dispose(); value=null; } }

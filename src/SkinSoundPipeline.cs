@@ -7,14 +7,12 @@
  * coroutine run finishes, or step by step.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Audio;
-using AK.Wwise;
 
 namespace Eclipse.AdvancedSkins {
 /// <summary>

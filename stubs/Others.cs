@@ -1,8 +1,7 @@
 /*
  * Stand-ins for the rest of the host that the library names: the game's entity states
  * (EntityStates, EntityStates.Croco), the character controller's motor
- * (KinematicCharacterController), the asset references of UnityEngine.AddressableAssets, and the
- * sound engine's namespace AK.Wwise, of which nothing is called.
+ * (KinematicCharacterController) and the asset references of UnityEngine.AddressableAssets.
  */
 using UnityEngine;
 
@@ -23,9 +22,4 @@ namespace KinematicCharacterController {
 
 namespace UnityEngine.AddressableAssets {
     public class AssetReferenceT<TObject> where TObject : Object { }
-}
-
-namespace AK.Wwise {
-    /// <summary>Nothing of this namespace is called; it exists for the callers' using directive.</summary>
-    public static class WwiseNamespace { }
 }

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Audio;
 using UnityEngine.Rendering;
 
