@@ -1,4 +1,4 @@
-// Job 9: the grounded aim constraint, made by the definition's CreatePoseConstraint.
+// The grounded aim constraint, made by the definition's CreatePoseConstraint.
 using UnityEngine;
 using Xunit;
 using static Eclipse.AdvancedSkins.Tests.Host;

@@ -1,4 +1,4 @@
-// Job 13: the apply wrappers, run by the host's coroutine runner across nested enumerators.
+// The apply wrappers, run by the host's coroutine runner across nested enumerators.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Job 7: item display attachments, made by the definition's CreateAttachments on the applied rig,
+// Item display attachments, made by the definition's CreateAttachments on the applied rig,
 // for displays the game creates through CharacterModel.InstantiateDisplayRuleGroup.
 using System;
 using System.Linq;

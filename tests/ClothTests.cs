@@ -1,4 +1,4 @@
-// Job 8: cloth sway, called each frame as its caller would.
+// Cloth sway, called each frame as its caller would.
 using System;
 using System.Linq;
 using UnityEngine;

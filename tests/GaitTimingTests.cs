@@ -1,4 +1,4 @@
-// Job 10: gait timing, made by the definition's CreateMotionTiming on the applied rig.
+// Gait timing, made by the definition's CreateMotionTiming on the applied rig.
 using System;
 using KinematicCharacterController;
 using UnityEngine;

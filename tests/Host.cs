@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Eclipse.AdvancedSkins;
 using RoR2;
 using UnityEngine;
 using Xunit;

@@ -1,4 +1,4 @@
-// Job 5: the owned voice ledger.
+// The owned voice ledger.
 using System;
 using Xunit;
 

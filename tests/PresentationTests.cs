@@ -1,4 +1,4 @@
-// Job 6: skin presentation, committed by the game's skin apply.
+// Skin presentation, committed by the game's skin apply.
 using System;
 using System.Collections.Generic;
 using RoR2;

@@ -1,4 +1,4 @@
-// Job 2: rig motion. The animator's clips map through the bank's bindings onto the rig bones.
+// Rig motion. The animator's clips map through the bank's bindings onto the rig bones.
 using UnityEngine;
 using Xunit;
 using static Eclipse.AdvancedSkins.Tests.Host;

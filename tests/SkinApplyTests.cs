@@ -1,7 +1,6 @@
-// Job 1: advanced skin apply, through the game's skin apply and body awake.
+// Advanced skin apply, through the game's skin apply and body awake.
 using System;
 using System.Linq;
-using RoR2;
 using UnityEngine;
 using Xunit;
 

@@ -1,4 +1,4 @@
-// Job 4: skin audio, built by the definition's CreateAudio on the applied rig.
+// Skin audio, built by the definition's CreateAudio on the applied rig.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Audio;

@@ -1,4 +1,4 @@
-// Job 3: custom mesh load through SkinMesh.Read, and the Limits it reads with.
+// Custom mesh load through SkinMesh.Read, and the Limits it reads with.
 using System.IO;
 using UnityEngine;
 using Xunit;

@@ -1,4 +1,4 @@
-// Job 11: state motion (CrocoModelMotionSource over CrocoStateMotionSource) and job 12: leap
+// State motion (CrocoModelMotionSource over CrocoStateMotionSource) and leap
 // cosmetics, both made by the definition's factories on the applied rig.
 using System;
 using EntityStates;
