@@ -11,8 +11,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine {
     public sealed class Mesh : Object {
-        private sealed class Shape { public string Name; public Vector3[] Deltas, Normals; }
-        private List<Shape> shapes = new List<Shape>();
+        /// <summary>Blend shape names; nothing reads a shape's deltas back, so they are not kept.</summary>
+        private List<string> shapes = new List<string>();
         public Vector3[] vertices = new Vector3[0], normals = new Vector3[0];
         public Vector4[] tangents = new Vector4[0];
         public Vector2[] uv = new Vector2[0];
@@ -23,10 +23,10 @@ namespace UnityEngine {
         public Bounds bounds;
         public int vertexCount { get { return vertices.Length; } }
         public int blendShapeCount { get { return shapes.Count; } }
-        public string GetBlendShapeName(int index) { return shapes[index].Name; }
+        public string GetBlendShapeName(int index) { return shapes[index]; }
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) {
             if (deltaVertices.Length != vertices.Length) throw new ArgumentException("Blend shape size");
-            shapes.Add(new Shape { Name = shapeName, Deltas = (Vector3[])deltaVertices.Clone(), Normals = deltaNormals == null ? null : (Vector3[])deltaNormals.Clone() });
+            shapes.Add(shapeName);
         }
         public void RecalculateBounds() {
             if (vertices.Length == 0) { bounds = new Bounds(); return; }
@@ -39,7 +39,7 @@ namespace UnityEngine {
         }
         internal override Object Clone(Dictionary<Object, Object> map) {
             var copy = (Mesh)base.Clone(map);
-            copy.shapes = new List<Shape>(shapes);
+            copy.shapes = new List<string>(shapes);
             copy.vertices = (Vector3[])vertices.Clone(); copy.normals = (Vector3[])normals.Clone();
             copy.bindposes = (Matrix4x4[])bindposes.Clone(); copy.triangles = (int[])triangles.Clone();
             return copy;

@@ -241,7 +241,6 @@ namespace UnityEngine {
         internal static double elapsed;
         public static float time { get { return (float)elapsed; } }
         public static float unscaledTime { get { return (float)elapsed; } }
-        public static float deltaTime { get; internal set; }
     }
 
     /// <summary>The stand-in's player loop; the host's part, called by tests and the example.</summary>
@@ -251,7 +250,7 @@ namespace UnityEngine {
             return a == null ? 0 : a.order;
         }
         public static void Step(float seconds = 1f / 60f) {
-            Time.deltaTime = seconds; Time.elapsed += seconds;
+            Time.elapsed += seconds;
             foreach (var b in MonoBehaviour.live.ToArray()) if (b.isActiveAndEnabled) b.Send("Update");
             foreach (var c in MonoBehaviour.coroutines.ToArray())
                 if (!c.owner.isActiveAndEnabled || !c.Step()) MonoBehaviour.coroutines.Remove(c);
